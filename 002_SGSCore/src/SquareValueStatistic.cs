@@ -1,0 +1,82 @@
+using Newtonsoft.Json;
+using System;
+using System.Runtime.CompilerServices;
+
+namespace SGSCore
+{
+	/// <summary>
+	/// A stat whose xp cost comes from GameRules.Xp of its value; -1 or unused costs nothing.
+	/// </summary>
+	public class SquareValueStatistic : SettableStatistic
+	{
+		public override int Value { 
+			get
+			{
+				return value;
+			}
+			set
+			{
+				this.value = value;
+				SetIsUsed();
+				// SetIsUsed runs first because the cost is zero while the stat is unused.
+				xp = CalculateXpFromValue( this.value );
+			} 
+		}
+		public override int Xp
+		{
+			get
+			{
+				return xp;
+			}
+		}
+
+		[JsonConstructor]
+		public SquareValueStatistic(Entity owner, StatGroup statGroup, string name, int value, bool isPrototype) : base(owner, statGroup, name, value, isPrototype)
+		{
+			// The return value is discarded, so construction leaves xp at zero.
+			CalculateXpFromValue(value);
+		}
+		public override int XpToNextLevel()
+		{
+			var xpAtCurrent = CalculateXpFromValue( value );
+			// Xp for one step up, the cost at value plus one minus the cost now; at value -1 this
+			// is the full cost of the first point.
+			var xpAtNext = CalculateXpFromValue( value + 1 );
+			var returnn = xpAtNext - xpAtCurrent;
+			return returnn;
+		}
+		protected virtual int CalculateXpFromValue(int val)
+		{
+			if (val == -1 || IsUsed == false)
+				return 0;
+
+			return GameRules.Xp(val);
+		}
+
+		public override object DeepCopy(Entity newOwner)
+		{
+			if (newOwner == null)
+			{
+				throw new ArgumentNullException($"Cannot use DeepCopy to copy a stat too a null owning entity. stat: {Name} prev owner: {owner}");
+			}
+
+			var stat = new SquareValueStatistic(newOwner, statGroup, Name, value, false);
+			return stat;
+		}
+
+		public override string ToString(StringVerbosity verbosity, Entity root = null)
+		{
+			switch (verbosity)
+			{
+				case StringVerbosity.Definition:
+					return $"- {GetStatNameHeading()}" +
+					$"\n\t- Type {GetType()}" +
+					$"\n";
+				case StringVerbosity.HeadingAndValue:
+				case StringVerbosity.Verbose:
+					return $"{GetStatNameHeading()}: {value}";
+			}
+			return $"{value}";
+		}
+	}
+}

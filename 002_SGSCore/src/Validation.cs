@@ -1,0 +1,12 @@
+namespace SGSCore
+{
+    public class Validation
+    {
+        /// <summary>
+        /// Does nothing; calling it has no effect.
+        /// </summary>
+        public void Validate() {
+
+        }
+    }
+}
