@@ -1,7 +1,4 @@
 using SGSCore;
-using SGSCore.CheckObjects;
-using SGSCore.CoreObjects;
-using SGSCore.XMLContracts;
 using System;
 using System.Collections.Generic;
 using System.CommandLine;

@@ -43,7 +43,7 @@ namespace SGSCore
 			dicePool = new DicePool( bonus, numberOfDice, dieSize );
 		}
 
-		public DicePoolStatistic( Entity owner, StatGroup statGroup, string name, string pool, bool isPrototype, [CallerMemberName] string caller = "" ) : base( owner, statGroup, name, isPrototype )
+		public DicePoolStatistic( Entity owner, StatGroup statGroup, string name, string pool = "", bool isPrototype = true, [CallerMemberName] string caller = "" ) : base( owner, statGroup, name, isPrototype )
 		{
 			Parse( pool );
 		}

@@ -13,7 +13,7 @@ namespace SGSCore
 		protected readonly AbstractOperator formula;
 
 		[JsonConstructor]
-		public GeneratedStatistic(Entity owner, StatGroup statGroup, string name, AbstractOperator formula, bool isPrototype) : base(owner, statGroup, name, isPrototype)
+		public GeneratedStatistic(Entity owner, StatGroup statGroup, string name, AbstractOperator formula, bool isPrototype = true) : base(owner, statGroup, name, isPrototype)
 		{
 			this.formula = formula;
 			// The formula is evaluated at once, so a null formula is rejected here rather than

@@ -13,7 +13,7 @@ namespace SGSCore
 		protected readonly int offset = 0;
 
 		[JsonConstructor]
-		public OffsetStatistic(Entity owner, StatGroup statGroup, string name, int value, int offset, bool isPrototype) : base(owner, statGroup, name, value, isPrototype)
+		public OffsetStatistic(Entity owner, StatGroup statGroup, string name, int value = -1, int offset = 0, bool isPrototype = true) : base(owner, statGroup, name, value, isPrototype)
 		{
 			this.offset = offset;
 			// The result is discarded, so xp is not set by construction.

@@ -13,7 +13,7 @@ namespace SGSCore
 		string[] thresholds;
 
 		[JsonConstructor]
-		public PointPoolStatistic(Entity owner, StatGroup statGroup, string name, AbstractOperator formula, string[] thresholds, bool isPrototype) : base(owner, statGroup, name, formula, isPrototype)
+		public PointPoolStatistic(Entity owner, StatGroup statGroup, string name, AbstractOperator formula, string[] thresholds, bool isPrototype = true) : base(owner, statGroup, name, formula, isPrototype)
 		{
 			this.thresholds = thresholds;
 		}

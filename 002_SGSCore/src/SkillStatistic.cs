@@ -52,7 +52,7 @@ namespace SGSCore
 		private DicePool roll = new DicePool();
 
 		[JsonConstructor]
-		public SkillStatistic(Entity owner, StatGroup statGroup, string name, string statName, SkillCategory category, int value, bool isPrototype) : base(owner, statGroup, name, value, isPrototype)
+		public SkillStatistic(Entity owner, StatGroup statGroup, string name, string statName, SkillCategory category, int value = -1, bool isPrototype = true) : base(owner, statGroup, name, value, isPrototype)
 		{
 			this.statName = statName;
 			Category = category;

@@ -31,7 +31,7 @@ namespace SGSCore
 		}
 
 		[JsonConstructor]
-		public SquareValueStatistic(Entity owner, StatGroup statGroup, string name, int value, bool isPrototype) : base(owner, statGroup, name, value, isPrototype)
+		public SquareValueStatistic(Entity owner, StatGroup statGroup, string name, int value = -1, bool isPrototype = true) : base(owner, statGroup, name, value, isPrototype)
 		{
 			// The return value is discarded, so construction leaves xp at zero.
 			CalculateXpFromValue(value);

@@ -9,7 +9,8 @@ namespace SGSCore
   {
     None,
     Object,
-    Character
+    Character,
+    Regular
   }
 
   public enum DieSize

@@ -12,7 +12,7 @@ namespace SGSCore.ObjectMath
         public Average(decimal a, decimal b): base(a, b) {
             
         }
-        public Average(string[] statNames): base(statNames) {
+        public Average(params string[] statNames): base(statNames) {
             
         }
         public Average(string statA, string statB): base(statA, statB) {
@@ -40,7 +40,7 @@ namespace SGSCore.ObjectMath
         public Max(decimal a, decimal b): base(a, b) {
 
         }
-        public Max(string[] statNames): base(statNames) {
+        public Max(params string[] statNames): base(statNames) {
             
         }
         public Max(string statA, string statB): base(statA, statB) {
@@ -83,7 +83,7 @@ namespace SGSCore.ObjectMath
     }
 
     public class Sum : AbstractArray {
-        public Sum(AbstractOperator[] operators) : base(operators) {
+        public Sum(params AbstractOperator[] operators) : base(operators) {
 
         }		
         public Sum(decimal[] decimals): base(decimals) {
@@ -92,7 +92,7 @@ namespace SGSCore.ObjectMath
         public Sum(decimal a, decimal b) : base(a, b) {
 
         }
-        public Sum(string[] statNames) : base(statNames) {
+        public Sum(params string[] statNames) : base(statNames) {
 
         }
         public override decimal Recalculate(Entity owner) {
