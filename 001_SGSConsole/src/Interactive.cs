@@ -461,7 +461,7 @@ namespace SGSConsole
                         default:
                             break;
                     }
-
+                    Delta(initialXp, active.Xp);
 
                 }
                 else if (argString.Contains(" "))
@@ -509,7 +509,7 @@ namespace SGSConsole
             // happens without a confirmation prompt and is followed by a backup.
             if (active is null)
             {
-                Entity destE = storage.GetEntity(target, false);
+                Entity destE = storage.GetEntity(target, true);
                 if (command == "entity" && !(destE is null))
                 {
                     storage.RemoveEntity(destE);
@@ -851,7 +851,7 @@ namespace SGSConsole
                             active.EntityType = EntityType.Regular;
                         }
                     }
-                    else if (enabled && !gens.Contains(target))
+                    else if (enabled)
                     {
                         active.SetStat(target, "0");
                     }
@@ -1042,7 +1042,7 @@ namespace SGSConsole
             // A change from 100 to 130 prints "100 xp -> 130 xp (+30 xp)" in green, and no change
             // prints in white.
             int delta = final - initial;
-            string deltaStr = delta < 0 ? "-" : "+";
+            string deltaStr = delta < 0 ? "" : "+";
             ConsoleColor color = ConsoleColor.White;
             if (delta > 0) color = ConsoleColor.Green;
             else if (delta < 0) color = ConsoleColor.Red;

@@ -14,6 +14,7 @@ namespace SGSCore
 	{
 		public event PropertyChangedEventHandler PropertyChanged;
 		public readonly StatGroup statGroup = default;
+		[JsonIgnore]
 		public Entity owner = default;
 		public abstract Object DeepCopy(Entity newOwner);
 		public abstract string ToString(StringVerbosity verbosity, Entity root = null );

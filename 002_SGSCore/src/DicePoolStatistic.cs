@@ -9,7 +9,7 @@ namespace SGSCore
 	/// </summary>
 	public class DicePoolStatistic : SettableStatistic
 	{
-		DicePool dicePool = new DicePool();
+		DicePool dicePool = new DicePool(0);
 
 		public override int Value { 
 			get => dicePool.TotalBonus;
@@ -108,7 +108,7 @@ namespace SGSCore
 				if( value == false )
 				{
 					this.value = -1;
-					dicePool = new DicePool();
+					dicePool = new DicePool(0);
 					OnPropertyChanged(nameof(Value));
 				}
 				isUsed = value;

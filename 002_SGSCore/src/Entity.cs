@@ -347,7 +347,7 @@ namespace SGSCore {
       set {
         entityType = value;
         // Setting the type to Character switches on every generated statistic by setting each one
-        // to "0".
+        // to "0", and Regular switches them all off.
         EnableStatsBasedOnType();
         CheckRecalc();
       }
@@ -432,6 +432,7 @@ namespace SGSCore {
     /// A null value detaches the entity from its current storage. Any other value registers the
     /// entity with the new storage and recalculates.
     /// </summary>
+    [JsonIgnore]
     public Storage Storage {
       get => storage;
       set {
@@ -714,9 +715,9 @@ namespace SGSCore {
     }
 
     private void EnableStatsBasedOnType() {
-      if (entityType == EntityType.Character) {
+      if (entityType == EntityType.Character || entityType == EntityType.Regular) {
         foreach (var name in storage.GameRules.AllGeneratedStatNames) {
-          SetStat(name, "0");
+          SetStat(name, entityType == EntityType.Character ? "0" : null);
         }
       }
     }

@@ -71,11 +71,12 @@ namespace SGSCore
 			get=>isUsed; 
 			set
 			{
-				// Turning a positive stat off resets its value to -1, so a later re-enable does
-				// not restore the old number.
+				// Turning a positive stat off resets its value to -1 and its xp to 0, so a later
+				// re-enable does not restore the old number.
 				if (this.value > 0 && value == false)
 				{
 					this.value = -1;
+					xp = 0;
 					OnPropertyChanged( nameof( Value ) );
 				}
 				isUsed = value;

@@ -50,6 +50,7 @@ namespace SGSTests
                 "set list", "willpower", "1", "set strength 4", "show", "quit");
             Assert.Contains("0 xp -> 18 xp (+18 xp)", output);
             Assert.Contains("18 xp -> 54 xp (+36 xp)", output);
+            Assert.Contains("54 xp -> 56 xp (+2 xp)", output);  // set list: willpower 1
             Assert.Contains("No stat named `strength` was found in the game rules.", output);
             Assert.Contains("# Robert", output);
             Assert.Contains("- Willpower: 1", output);
@@ -90,6 +91,43 @@ namespace SGSTests
         }
 
         [Fact]
+        public void RemoveStatGivesBackItsXpAndALossPrintsOneMinus()
+        {
+            using var sheet = new Sheet();
+            var output = sheet.Interactive(
+                "add entity Bob", "set agility 3", "remove stat agility", "set damage 0",
+                "set damage 2d6", "remove stat damage", "add flaw slow", "quit");
+            Assert.Contains("18 xp -> 0 xp (-18 xp)", output);
+            Assert.Contains("0 xp -> 0 xp (+0 xp)", output);
+            Assert.Contains("36 xp -> 0 xp (-36 xp)", output);
+            Assert.Contains("0 xp -> -10 xp (-10 xp)", output);
+        }
+
+        [Fact]
+        public void ShowJsonPrintsTheEntity()
+        {
+            using var sheet = new Sheet();
+            var output = sheet.Interactive("add entity Bob", "set agility 3", "show json Bob", "quit");
+            Assert.Contains("\"Name\": \"Bob\",", output);
+            Assert.Contains("\"agility\": {\n      \"statGroup\": 3,\n      \"isPrototype\": false,\n      \"Value\": 3,", output);
+        }
+
+        [Fact]
+        public void EnableAndDisableSwitchPoolsAndThresholds()
+        {
+            using var sheet = new Sheet();
+            var output = sheet.Interactive(
+                "add entity Bob", "enable health", "show", "disable health", "enable all", "show", "disable all", "show",
+                "enable strength", "quit");
+            var shown = output.Split("# Bob");
+            Assert.Contains("- **Pools**\n\t- Health: 2 [][]\n\n", shown[1]);
+            Assert.Contains("- **Pools**\n\t- Health: 2 [][]\n\t- Mind: 2 [][]\n- **Thresholds**\n\t- Physical Graze: 0", shown[2]);
+            Assert.DoesNotContain("Pools", shown[3]);
+            Assert.DoesNotContain("Thresholds", shown[3]);
+            Assert.Contains("strength is not a recognized generated stat.", output);
+        }
+
+        [Fact]
         public void DestroyAsksForTheNameWhenAnEntityIsActive()
         {
             using var sheet = new Sheet();
@@ -101,7 +139,8 @@ namespace SGSTests
             Assert.Contains("Ann          0 xp", output.Split("List all entities:")[1]);
             Assert.DoesNotContain("Bob  ", output.Split("List all entities:")[1]);
 
-            output = sheet.Interactive("destroy entity Ann", "destroy entity Nobody", "save", "quit");
+            output = sheet.Interactive("destroy entity", "destroy entity Ann", "destroy entity Nobody", "save", "quit");
+            Assert.Contains("Could not find ``.", output);
             Assert.Contains("Could not find `Nobody`.", output);
             Assert.Contains("removed `Ann`", output);
             Assert.DoesNotContain("## Ann", sheet.Text);
