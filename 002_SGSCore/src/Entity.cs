@@ -677,9 +677,8 @@ namespace SGSCore {
 
     /// <summary>
     /// The clone gets the next free name in storage and deep copies of the primary, tactical and
-    /// skill statistics. It shares the same limitation, aspect and flaw collection instances with
-    /// this entity. Its equipment is listed by name only and is resolved from storage during
-    /// Recalculate.
+    /// skill statistics, and its own copies of the limitation, aspect and flaw collections. Its
+    /// equipment is listed by name only and is resolved from storage during Recalculate.
     /// </summary>
     public Entity DeepClone() {
       var c = new Entity(storage) {
@@ -687,11 +686,11 @@ namespace SGSCore {
         name = Utilities.NextName(name, storage.Entities.Select(x => x.name).ToArray()),
         entityType = entityType,
 
-        limitations = limitations,
+        Limitations = new ObservableCollection<string>(limitations),
         limitationNotes = limitationNotes,
 
-        aspects = aspects,
-        flaws = flaws
+        Aspects = new ObservableCollection<string>(aspects),
+        Flaws = new ObservableCollection<string>(flaws)
       };
 
       CopyStatDictToNew(primaryStats, out c.primaryStats, c);

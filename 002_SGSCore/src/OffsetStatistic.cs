@@ -16,8 +16,7 @@ namespace SGSCore
 		public OffsetStatistic(Entity owner, StatGroup statGroup, string name, int value = -1, int offset = 0, bool isPrototype = true) : base(owner, statGroup, name, value, isPrototype)
 		{
 			this.offset = offset;
-			// The result is discarded, so xp is not set by construction.
-			CalculateXpFromValue(value);
+			xp = CalculateXpFromValue(value);
 		}
 		protected override int CalculateXpFromValue(int val)
 		{

@@ -57,8 +57,7 @@ namespace SGSCore
 			this.statName = statName;
 			Category = category;
 
-			// The result is discarded, so xp stays zero until Value is next set.
-			CalculateXpFromValue(value);
+			xp = CalculateXpFromValue(value);
 
 		}
 

@@ -33,8 +33,9 @@ namespace SGSCore
 		[JsonConstructor]
 		public SquareValueStatistic(Entity owner, StatGroup statGroup, string name, int value = -1, bool isPrototype = true) : base(owner, statGroup, name, value, isPrototype)
 		{
-			// The return value is discarded, so construction leaves xp at zero.
-			CalculateXpFromValue(value);
+			// A positive value marks the stat used, so a copy keeps its flag and its xp.
+			isUsed = value > 0;
+			xp = CalculateXpFromValue(value);
 		}
 		public override int XpToNextLevel()
 		{
