@@ -97,8 +97,10 @@ namespace SGSCore {
             // the stored entity.
             equipment[entName] = ent;
             xpBreakdown["equipXp"] += ent.Xp;
-          } else
+          } else {
             Console.WriteLine(name + " entity Couldn't find item named " + entName);
+            equipment.Remove(entName);
+          }
         }
       }
 

@@ -1,15 +1,17 @@
 using System;
 using System.Linq;
 using System.IO;
+using System.Globalization;
 
 namespace SGSCore
 {
     public static class MdSerializer
     {
         /// <summary>
-        /// Number of matching .md files tolerated before the oldest are removed at the next save.
+        /// Number of a sheet's timestamped backups kept; the oldest are removed at the next save.
         /// </summary>
         static public int maxBackups = 5;
+        const string stamp = "yyyy-M-dd HH-mm-ss";
 
         static public void SerializeToMdFile(string path, Storage storage )
         {
@@ -41,30 +43,33 @@ namespace SGSCore
         {
             string filename = Path.GetFileName( path );
             string fileNameOnly = Path.GetFileNameWithoutExtension(path);
-            string pathOnly = Path.GetDirectoryName( path );
+            // A relative path has no directory part, so the directory comes from the full path.
+            string pathOnly = Path.GetDirectoryName( Path.GetFullPath(path) );
+            // Each save writes a new timestamped copy; the file at path itself is never written
+            // here.
+            string backupPath = Path.Combine(pathOnly, fileNameOnly + " " + DateTime.Now.ToString(stamp) + ".md");
+            SerializeToMdFile(backupPath, storage);
             string[] otherFilesInDirectory = Directory.GetFiles(pathOnly);
-            // Any .md file whose name starts with the base name counts, including the main file
-            // and backups of other sheets sharing that prefix.
-            string[] backups = otherFilesInDirectory.Where(x => x.EndsWith(".md")).Where(x => Path.GetFileNameWithoutExtension(x).StartsWith(fileNameOnly)).ToArray();
-            // Deletes down to maxBackups before writing, so maxBackups + 1 files remain after the
-            // save.
+            // Only this sheet's own backups, "<name> <yyyy-M-dd HH-mm-ss>.md", count, oldest first.
+            string[] backups = otherFilesInDirectory.Where(x => x.EndsWith(".md") && BackupTime(x, fileNameOnly) != null).OrderBy(x => BackupTime(x, fileNameOnly)).ToArray();
+            // The new backup is already written, so maxBackups files remain after the save.
             int remaining = (backups.Length - maxBackups);
             if (remaining > 0)
             {
                 for (int i = 0; i < remaining; i++)
                 {
-                    // Deletes in the order Directory.GetFiles returns, which is not guaranteed to
-                    // be oldest first.
                     File.Delete(backups[i]);
                 }
             }
-            // Each save writes a new timestamped copy; the file at path itself is never written
-            // here.
-            string backupPath = Path.Combine(pathOnly, fileNameOnly + " " + DateTime.Now.ToString("yyyy-M-dd HH-mm-ss") + ".md");
-            SerializeToMdFile(backupPath, storage);
 
         }
-             
-     
+
+        static DateTime? BackupTime(string file, string fileNameOnly)
+        {
+            string name = Path.GetFileNameWithoutExtension(file);
+            if (name.StartsWith(fileNameOnly + " ") && DateTime.TryParseExact(name.Substring(fileNameOnly.Length + 1), stamp, CultureInfo.InvariantCulture, DateTimeStyles.None, out var time))
+                return time;
+            return null;
+        }
     }   
 }

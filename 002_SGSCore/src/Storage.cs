@@ -278,9 +278,9 @@ namespace SGSCore
                     // Offset 1
                     var offsetLine = formulaLines.FirstOrDefault(x => x.StartsWith("Offset"));
                     int parsed = 0;
-                    // Only the second space-separated word is read; if it is not an integer, the
+                    // Only the last space-separated word is read; if it is not an integer, the
                     // offset stays 0.
-                    int.TryParse(offsetLine.Split(' ')?[1], out parsed);
+                    int.TryParse(offsetLine.Split(' ').Last(), out parsed);
                     statistic = new OffsetStatistic(null, statGroup, statName, 0, parsed, true);
                 }
                 else {

@@ -160,6 +160,22 @@ namespace SGSTests
         }
 
         [Fact]
+        public void BackupsPruneOnlyTheSheetsOwnOldestBackups()
+        {
+            using var sheet = new Sheet();
+            string[] others = { "party.md", "party.md dump.md", "party night.md", "party backup 2020-1-05 10-00-00.md" };
+            string[] backups = { "party 2020-9-05 10-00-00.md", "party 2020-10-05 10-00-00.md", "party 2020-11-05 10-00-00.md",
+                "party 2020-12-05 10-00-00.md", "party 2021-1-05 09-00-00.md", "party 2021-1-05 10-00-00.md" };
+            foreach (var name in others.Concat(backups))
+                File.WriteAllText(Path.Combine(sheet.Dir, name), "");
+            sheet.Interactive("add entity Ann", "quit");
+            var kept = sheet.Files("party 2*.md");
+            Assert.Equal(5, kept.Length);
+            Assert.Equal(backups.Skip(2).Order(), kept.Where(backups.Contains).Order());
+            Assert.All(others, name => Assert.Contains(name, sheet.Files()));
+        }
+
+        [Fact]
         public void SaveDumpActivateAndResetWriteTheSheet()
         {
             using var sheet = new Sheet();
