@@ -62,8 +62,8 @@ namespace SGSCore
                 return false;
             }
             // Splits before each 'd', '+' or '-' while keeping the sign, so "2d6+3" becomes "2",
-            // "d6", "+3".
-            var words = Regex.Split(text, @"(?=[d+-])");
+            // "d6", "+3"; not at the start, so "d6" stays one word.
+            var words = Regex.Split(text, @"(?<!^)(?=[d+-])");
             if (words.Length == 1)
             {
                 if (int.TryParse(words[0], out int num))
@@ -231,9 +231,8 @@ namespace SGSCore
             {
                 for (int i = 0; i < dice[size]; i++)
                 {
-                    // Random.Next's upper bound is exclusive, so the highest roll is (int)size -
-                    // 1.
-                    int chosen = rand.Next(1, (int)size);
+                    // Random.Next's upper bound is exclusive, so it is one past the die's size.
+                    int chosen = rand.Next(1, (int)size + 1);
                     total += chosen;
                 }
             }

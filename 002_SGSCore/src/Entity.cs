@@ -562,7 +562,7 @@ namespace SGSCore {
     /// Switches on every primary stat, pool and threshold, and also speed when the rules define it.
     /// </summary>
     public void AddCharacterStats() {
-      foreach (DiceValueStatistic x in primaryStats.Values) {
+      foreach (var x in primaryStats.Values) {
         x.IsUsed = true;
       }
       foreach (PointPoolStatistic x in pools.Values) {

@@ -74,14 +74,18 @@ namespace SGSTests
         {
             Assert.True(DicePool.TryParse("2d6+3", out var pool));
             Assert.Equal("2d6+3", pool.ToString());
-            Assert.True(DicePool.TryParse("1d8", out var d8));
+            Assert.True(DicePool.TryParse("d8", out var d8));
             Assert.Equal("2d61d8+3", (pool + d8).ToString());
+            Assert.True(DicePool.TryParse("d6-1", out var d6));
+            Assert.Equal("1d6-1", d6.ToString());
             Assert.Equal("2d6+1", (pool - 2).ToString());
             Assert.False(DicePool.TryParse("2d6+1d8", out _));
             Assert.False(DicePool.TryParse("d7", out _));
 
-            var rolls = Enumerable.Range(0, 500).Select(_ => pool.DoRoll()).ToList();
+            var rolls = Enumerable.Range(0, 4000).Select(_ => pool.DoRoll()).ToList();
             Assert.All(rolls, r => Assert.InRange(r, 5, 15));
+            Assert.Contains(15, rolls);
+            Assert.Contains(20, Enumerable.Range(0, 4000).Select(_ => DieSize.d20.Roll().DoRoll()));
             Assert.Matches(@"^2d6\+3 = \d+$", pool.PrintRollAndTotal());
         }
 
@@ -116,13 +120,19 @@ namespace SGSTests
         }
 
         [Fact]
-        public void MockCharacterHasPoolsAndThresholdsAndAnHtmlBracket()
+        public void CharactersGetTheirStatsSwitchedOnAndAnHtmlBracket()
         {
             var storage = new Storage();
             var mock = storage.GenerateMockCharacter();
             Assert.Equal(EntityType.Character, mock.EntityType);
             Assert.Contains(mock, storage.Entities);
             Assert.True(mock.Pools.Values.All(x => x.IsUsed) && mock.Thresholds.Values.All(x => x.IsUsed));
+
+            var bob = new Entity(storage);
+            bob.AddCharacterStats();
+            Assert.True(bob.PrimaryStats.Values.All(x => x.IsUsed) && bob.Pools.Values.All(x => x.IsUsed));
+            Assert.True(bob.Thresholds.Values.All(x => x.IsUsed) && bob.TacticalStats["speed"].IsUsed);
+            Assert.False(bob.TacticalStats["range"].IsUsed);
 
             mock.SetStat("fitness", "2");
             mock.Recalculate();
