@@ -1,5 +1,10 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 namespace SGSTests
@@ -39,6 +44,34 @@ namespace SGSTests
             Assert.Contains("There is no active entity to add an aspect to.", output);
             Assert.Contains("Shield not found in storage.", output);
             Assert.Contains("Enter a subcommand: entity, aspect", output);
+        }
+
+        [Fact]
+        public void ABlankNameFetchesARandomOneFromTheNamesService()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "stubs", "names_server.py"))) root = Path.GetDirectoryName(root);
+            using var server = Process.Start(new ProcessStartInfo("python3", $"stubs/names_server.py {port}") { WorkingDirectory = root, RedirectStandardError = true });
+            try
+            {
+                for (int i = 0; i < 50 && !Listening(port); i++) Thread.Sleep(100);
+                Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + port);
+                using var sheet = new Sheet();
+                var output = sheet.Interactive("add entity", "", "set name", "", "quit");
+                Assert.Matches(@"Added entity: [A-Z][a-z]+ [A-Z][a-z]+\n", output);
+                Assert.Matches(@"0 xp -> 0 xp \(\+0 xp\)\nActive entity: [A-Z][a-z]+ [A-Z][a-z]+\n", output);
+            }
+            finally { server.Kill(); }
+        }
+
+        static bool Listening(int port)
+        {
+            try { using var client = new TcpClient("127.0.0.1", port); return true; }
+            catch (SocketException) { return false; }
         }
 
         [Fact]
