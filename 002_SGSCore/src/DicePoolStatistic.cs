@@ -35,7 +35,7 @@ namespace SGSCore
 
 		public DicePoolStatistic( Entity owner, StatGroup statGroup, string name, DicePool dicePool, bool isPrototype, [CallerMemberName] string caller = "" ) : base( owner, statGroup, name, isPrototype )
 		{
-			this.dicePool = dicePool;
+			DicePool = dicePool;
 		}
 
 		public DicePoolStatistic( Entity owner, StatGroup statGroup, string name, int numberOfDice, DieSize dieSize, int bonus, bool isPrototype, [CallerMemberName] string caller = "" ) : base( owner, statGroup, name, isPrototype )

@@ -165,12 +165,12 @@ namespace SGSTests
         {
             using var sheet = new Sheet();
             var output = sheet.Interactive(
-                "add entity Bob", "set agility 3", "set endurance 2", "add aspect brave", "set range 1", "copy Bob",
+                "add entity Bob", "set agility 3", "set endurance 2", "add aspect brave", "set range 1", "set damage 2d6", "copy Bob",
                 "show", "add aspect bold", "list", "quit");
             Assert.Contains("Cloned `Bob` to `Bob copy`", output);
-            Assert.Contains("# Bob copy\n- 33 xp, 4 Combat, \n- **Aspects:** brave\n- **Stats**\n\t- Agility: 3\n" +
-                "- **Tactical**\n\t- Range: 1\n- **Skills**\n\t- **Combat**\n\t\t- Endurance: +2\n", output);
-            Assert.Contains("Bob              33 xp brave\nBob copy         43 xp brave, bold", output);
+            Assert.Contains("# Bob copy\n- 69 xp, 4 Combat, \n- **Aspects:** brave\n- **Stats**\n\t- Agility: 3\n" +
+                "- **Tactical**\n\t- Range: 1\n\t- Damage: 2d6\n- **Skills**\n\t- **Combat**\n\t\t- Endurance: +2\n", output);
+            Assert.Contains("Bob              69 xp brave\nBob copy         79 xp brave, bold", output);
         }
 
         [Fact]
