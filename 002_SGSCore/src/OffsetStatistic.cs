@@ -16,7 +16,7 @@ namespace SGSCore
 		public OffsetStatistic(Entity owner, StatGroup statGroup, string name, int value = -1, int offset = 0, bool isPrototype = true) : base(owner, statGroup, name, value, isPrototype)
 		{
 			this.offset = offset;
-			xp = CalculateXpFromValue(value);
+			CalculateXpFromValue(value);
 		}
 		protected override int CalculateXpFromValue(int val)
 		{

@@ -57,7 +57,7 @@ namespace SGSCore
 			this.statName = statName;
 			Category = category;
 
-			xp = CalculateXpFromValue(value);
+			CalculateXpFromValue(value);
 
 		}
 
