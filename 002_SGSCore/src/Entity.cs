@@ -678,9 +678,10 @@ namespace SGSCore {
     }
 
     /// <summary>
-    /// The clone gets the next free name in storage and deep copies of the primary, tactical and
-    /// skill statistics, and its own copies of the limitation, aspect and flaw collections. Its
-    /// equipment is listed by name only and is resolved from storage during Recalculate.
+    /// The clone gets the next free name in storage and deep copies of the primary, tactical,
+    /// skill, pool and threshold statistics, and its own copies of the limitation, aspect and flaw
+    /// collections. Its equipment is listed by name only and is resolved from storage during
+    /// Recalculate.
     /// </summary>
     public Entity DeepClone() {
       var c = new Entity(storage) {
@@ -698,6 +699,8 @@ namespace SGSCore {
       CopyStatDictToNew(primaryStats, out c.primaryStats, c);
       CopyStatDictToNew(tacticalStats, out c.tacticalStats, c);
       CopyStatDictToNew(skills, out c.skills, c);
+      CopyStatDictToNew(pools, out c.pools, c);
+      CopyStatDictToNew(thresholds, out c.thresholds, c);
 
       c.equipment = new Dictionary<string, Entity>();
       if (equipment != null)

@@ -52,6 +52,7 @@ namespace SGSCore
 			// The formula object is shared with the copy; the copy evaluates it against its new
 			// owner.
 			var stat = new GeneratedStatistic(newOwner, statGroup, Name, formula, false);
+			stat.isUsed = isUsed;
 			return stat;
 		}
 

@@ -34,6 +34,7 @@ namespace SGSCore
 			// The thresholds array is shared with the copy, so later edits to its elements show up
 			// in both.
 			var stat = new PointPoolStatistic( newOwner, statGroup, Name, formula, thresholds, false );
+			stat.isUsed = isUsed;
 			return stat;
 		}
 

@@ -166,11 +166,14 @@ namespace SGSTests
             using var sheet = new Sheet();
             var output = sheet.Interactive(
                 "add entity Bob", "set agility 3", "set endurance 2", "add aspect brave", "set range 1", "set damage 2d6", "copy Bob",
-                "show", "add aspect bold", "list", "quit");
+                "show", "add aspect bold", "list",
+                "add entity Dan", "set type character", "set fitness 2", "disable mind", "copy Dan", "show", "quit");
             Assert.Contains("Cloned `Bob` to `Bob copy`", output);
             Assert.Contains("# Bob copy\n- 69 xp, 4 Combat, \n- **Aspects:** brave\n- **Stats**\n\t- Agility: 3\n" +
-                "- **Tactical**\n\t- Range: 1\n\t- Damage: 2d6\n- **Skills**\n\t- **Combat**\n\t\t- Endurance: +2\n", output);
+                "- **Tactical**\n\t- Range: 1\n\t- Damage: 2d6\n- **Skills**\n\t- **Combat**\n\t\t- Endurance: +2\n\n", output);
             Assert.Contains("Bob              69 xp brave\nBob copy         79 xp brave, bold", output);
+            Assert.Contains("# Dan copy\n- 8 xp, \n- **Stats**\n\t- Fitness: 2\n- **Pools**\n\t- Health: 2 [][]\n- **Thresholds**\n" +
+                "\t- Physical Graze: 0\n\t- Physical Wound: 0\n\t- Physical Trauma: 1\n\t- Mental Graze: 0\n\t- Mental Wound: 0\n\t- Mental Trauma: 0\n\n", output);
         }
 
         [Fact]
