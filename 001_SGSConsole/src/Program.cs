@@ -47,7 +47,7 @@ namespace SGSConsole {
 				var recentFiles = new List<string>();
 				if (File.Exists(recentFilesFile)) {
 					var txt = File.ReadAllText(recentFilesFile);
-					recentFiles = txt.Split("\n").Where(x=>!string.IsNullOrWhiteSpace(x)).Distinct().ToList();
+					recentFiles = txt.Replace("\r", "").Split("\n").Where(x=>!string.IsNullOrWhiteSpace(x)).Distinct().ToList();
 
 					// Keys so far run 0..n+1 without gaps, so Count is the next free key; with 3
 					// local files, recent files start at key 5.
@@ -133,12 +133,11 @@ namespace SGSConsole {
 				} else {
 					var originalFile = new FileInfo(fileName);
 					// Back up before overwriting. CopyTo without overwrite throws if a backup with
-					// the same second-resolution name exists, and Replace changes every ".md" in
-					// the full path.
-					originalFile.CopyTo(originalFile.FullName.Replace(".md", " backup ") + DateTime.Now.ToString("yyyy-M-dd HH-mm-ss") + ".md");
+					// the same second-resolution name exists; only the file's own ".md" is replaced.
+					originalFile.CopyTo(Regex.Replace(originalFile.FullName, @"\.md$", " backup ") + DateTime.Now.ToString("yyyy-M-dd HH-mm-ss") + ".md");
 					MdSerializer.SerializeToMdFile(originalFile.FullName, storage);
 				}
-				return 1;
+				return 0;
 
 			} else {
 				var interactiveOption = new Option<bool>("--interactive", () => false, "Run SGS Console in interactive mode, allowing you to browse and edit your entities.");
@@ -154,7 +153,7 @@ namespace SGSConsole {
 				root.Handler = CommandHandler.Create<FileInfo, bool>((FileInfo mdFile, bool interactive) => {
 					if (args.Length == 0) {
 						Console.WriteLine($"You provided no command line arguments.");
-						return;
+						return 1;
 					}
 
 					var storage = new Storage();
@@ -169,7 +168,7 @@ namespace SGSConsole {
 						if (!string.IsNullOrWhiteSpace(mdFile.FullName)) {
 							try {
 								storage = MdSerializer.DeserlializeToStorage(mdFile.FullName);
-								mdFile.CopyTo(mdFile.FullName.Replace(".md", " backup ") + DateTime.Now.ToString("yyyy-M-dd HH-mm-ss") + ".md");	
+								mdFile.CopyTo(Regex.Replace(mdFile.FullName, @"\.md$", " backup ") + DateTime.Now.ToString("yyyy-M-dd HH-mm-ss") + ".md");	
 								MdSerializer.SerializeToMdFile(mdFile.FullName, storage);
 
 
@@ -183,11 +182,13 @@ namespace SGSConsole {
 
 								Console.WriteLine($"Press Enter to close window.");
 								Console.Read();
+								return 1;
 							}
 						} else {
 							Console.WriteLine("Filename was null");
 						}
 					}
+					return 0;
 				});
 				// Blocks on the async invocation and returns the handler's exit code.
 				return root.InvokeAsync(args).Result;

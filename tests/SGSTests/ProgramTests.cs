@@ -49,7 +49,7 @@ namespace SGSTests
             Directory.SetCurrentDirectory(sheet.Dir);
             try
             {
-                File.WriteAllText("recentFiles.txt", "old.md\n");
+                File.WriteAllText("recentFiles.txt", "old.md\r\nold.md\n");
                 var output = Sheet.Program(new string[0],
                     "abc", "99", "1", "missing.md", "0", "hero", "add entity Ann", "quit", "");
                 Assert.Contains("  0: new file\n  1: enter file path manually\n", output);
