@@ -360,6 +360,7 @@ namespace SGSConsole
                         {
                             target = item;
                         }
+                        else break;
                     }
                     active.Limitations.Add(target);
                     Delta(initialXpL, active.Xp);
@@ -392,6 +393,7 @@ namespace SGSConsole
                 {
                     Console.WriteLine("Enter a subcommand: " + string.Join(", ", c.subcommands));
                     command = Console.ReadLine();
+                    target = null;
                 }
                 // Only subcommand keywords reach the switch. Anything else is read as "<stat>
                 // <value>".
@@ -469,7 +471,7 @@ namespace SGSConsole
                     // The value is the last space-separated word and the stat name is the rest.
                     // "set physical wound 3" gives value "3" and stat "physical wound". The stat
                     // lookup is exact, so case matters.
-                    string winning = s.Split(" ").Last();
+                    string winning = args.Last();
                     string winningStatsName = argString.Replace(winning, "").Trim();
 
                     if (storage.GameRules.AllStatNames.Contains(winningStatsName))
@@ -1146,10 +1148,9 @@ namespace SGSConsole
             }
             else if (!string.IsNullOrWhiteSpace(result))
             {
-                // On a name match the typed text is returned, not the list entry. Typing "STEALTH"
-                // to match "stealth" hands back "STEALTH", so the caller works with the user's
-                // casing.
-                target = nameOrNumber;
+                // On a name match the list entry is returned, so typing "STEALTH" hands back
+                // "stealth".
+                target = result;
                 return true;
             }
             else

@@ -27,12 +27,13 @@ namespace SGSTests
             using var sheet = new Sheet();
             var output = sheet.Interactive(
                 "add entity Sword", "set armor 2", "add limitation disarmable",
-                "add", "entity", "Bob", "add aspect brave", "add item Sword", "add limit", "list", "2", "quit");
+                "add", "entity", "Bob", "add aspect brave", "add item Sword", "add limit", "list", "2", "add limit list", "cancel", "quit");
             Assert.Contains("Added entity: Bob", output);
             Assert.Contains("0 xp -> 4 xp (+4 xp)", output);   // armor 2 on the sword
             Assert.Contains("0 xp -> 10 xp (+10 xp)", output);  // aspect on Bob
             Assert.Contains("10 xp -> 12 xp (+2 xp)", output);  // the sword at half cost
             Assert.Contains("12 xp -> 9 xp", output);           // small cost, × 0.75
+            Assert.DoesNotContain("9 xp -> ", output);          // the limit menu cancelled
             Assert.NotEmpty(sheet.Files("party 2*.md"));
         }
 
@@ -79,12 +80,13 @@ namespace SGSTests
         {
             using var sheet = new Sheet();
             var output = sheet.Interactive(
-                "add entity Bob", "set agility 3", "set damage 2d6+5", "set type character", "set name Robert",
-                "set list", "willpower", "1", "set strength 4", "show", "quit");
+                "add entity Bob", "set agility 3", "set damage 2d6+5", "set type character", "set", "name", "Rob",
+                "set name Robert", "set list", "willpower", "1", "set strength 4 ", "show", "quit");
             Assert.Contains("0 xp -> 18 xp (+18 xp)", output);
             Assert.Contains("18 xp -> 54 xp (+36 xp)", output);
             Assert.Contains("54 xp -> 56 xp (+2 xp)", output);  // set list: willpower 1
-            Assert.Contains("No stat named `strength` was found in the game rules.", output);
+            Assert.Contains("No stat named `strength` was found in the game rules.", output); // typed with a trailing space
+            Assert.Contains("Active entity: Rob\n", output);
             Assert.Contains("# Robert", output);
             Assert.Contains("- Willpower: 1", output);
             Assert.Contains("- Damage: 2d6+5", output);
