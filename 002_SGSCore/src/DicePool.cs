@@ -168,10 +168,10 @@ namespace SGSCore
             {
                 if (biasLower)
                 {
-                    // comparison stays 0, so every key passes and the last key seen is chosen.
                     if (dice[die] >= comparison)
                     {
                         largestDie = die;
+                        comparison = dice[die];
                     }
                 }
                 else
@@ -179,6 +179,7 @@ namespace SGSCore
                     if (dice[die] > comparison)
                     {
                         largestDie = die;
+                        comparison = dice[die];
                     }
                 }
             }

@@ -40,7 +40,7 @@ namespace SGSCore
 
 		public DicePoolStatistic( Entity owner, StatGroup statGroup, string name, int numberOfDice, DieSize dieSize, int bonus, bool isPrototype, [CallerMemberName] string caller = "" ) : base( owner, statGroup, name, isPrototype )
 		{
-			dicePool = new DicePool( bonus, numberOfDice, dieSize );
+			DicePool = new DicePool( bonus, numberOfDice, dieSize );
 		}
 
 		public DicePoolStatistic( Entity owner, StatGroup statGroup, string name, string pool = "", bool isPrototype = true, [CallerMemberName] string caller = "" ) : base( owner, statGroup, name, isPrototype )

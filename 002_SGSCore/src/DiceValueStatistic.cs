@@ -8,7 +8,7 @@ namespace SGSCore
 {
 	/// <summary>
 	/// Value is the die size as an integer; setting it only takes effect when the number is a key
-	/// value found in GameRules.DiceXp, otherwise it is ignored.
+	/// found in GameRules.DiceXp, otherwise it is ignored.
 	/// </summary>
 	public class DiceValueStatistic : SettableStatistic
 	{
@@ -17,11 +17,10 @@ namespace SGSCore
 			get => (int)DieSize;
 			set
 			{
-				if( GameRules.DiceXp.ContainsValue( value ) )
+				if( GameRules.DiceXp.ContainsKey( (DieSize)value ) )
 				{
-					// Looks up the die whose xp entry equals the given number, so Value set here
-					// means an xp amount rather than a die size.
-					DieSize = GameRules.DiceXp.FirstOrDefault( xp => xp.Value == value ).Key;
+					// The number is a die size, the same kind of number the getter returns.
+					DieSize = (DieSize)value;
 					OnPropertyChanged(nameof(Value));
 					OnPropertyChanged(nameof(Xp));
 				}

@@ -127,6 +127,8 @@ namespace SGSCore {
       // This works on a copy because limitations missing from the game rules are removed from the
       // live collection during the loop.
       var limits = limitations.ToArray();
+      // A removal recalculates the entity when AutoRecalc is on and so overwrites xp; the sum is kept.
+      var total = xp;
       // The multipliers stack by product. For example, 0.5 and 0.8 give 0.4, so 250 XP becomes
       // 100.
       foreach (var limitation in limits) {
@@ -137,7 +139,7 @@ namespace SGSCore {
       }
 
       // Math.Truncate drops the fraction toward zero. For example, 99.9 becomes 99.
-      xp = (int)Math.Truncate(xp * modifier);
+      xp = (int)Math.Truncate(total * modifier);
 
       // generate focus xp and points
       focusPoints = new Dictionary<SkillCategory, float>();
@@ -158,9 +160,10 @@ namespace SGSCore {
       // Only used skills count, and skills of equipped items count as well.
       skillStats.AddRange(skills.Values.OfType<SkillStatistic>().Where(x => x.IsUsed));
       // for all items equipped, add their skills
-      foreach (var i in equipment.Values) {
-        skillStats.AddRange(i.skills.Values.OfType<SkillStatistic>().Where(x => x.IsUsed));
-      }
+      if (equipment != null)
+        foreach (var i in equipment.Values) {
+          skillStats.AddRange(i.skills.Values.OfType<SkillStatistic>().Where(x => x.IsUsed));
+        }
 
       foreach (var stat in skillStats) {
         // The entity's own skills are totalled with no context. Skills owned by an item are
@@ -443,6 +446,7 @@ namespace SGSCore {
             storage.RemoveEntity(this);
           storage = null;
         } else if (storage != null) {
+            storage.RemoveEntity(this);
             storage = value;
             storage.AddEntity(this);
             CheckRecalc();
@@ -664,9 +668,10 @@ namespace SGSCore {
 
     public void RemoveEquipmentItem(string target) {
       if (equipment != null) {
-        foreach (var e in equipment.Select(x => x.Value)) {
-          if (e.Name.ToLower() == target.ToLower())
-            target = e.Name;
+        // Matched on the keys, since an item added by name holds null until Recalculate.
+        foreach (var e in equipment.Keys) {
+          if (e.ToLower() == target.ToLower())
+            target = e;
         }
         equipment.Remove(target);
         CheckRecalc();
@@ -704,8 +709,8 @@ namespace SGSCore {
 
       c.equipment = new Dictionary<string, Entity>();
       if (equipment != null)
-        foreach (var e in equipment.Select(x => x.Value))
-          c.equipment[e.Name] = null;
+        foreach (var e in equipment.Keys)
+          c.equipment[e] = null;
 
       c.autoRecalc = true;
       c.Recalculate();
@@ -819,7 +824,7 @@ namespace SGSCore {
       if (source == null || dest == null)
         throw new ArgumentNullException("dictionaries cannot be null.");
       foreach (T stat in source) {
-        if (!dest.ContainsKey(stat.Name))
+        if (!dest.ContainsKey(stat.Name.ToLower()))
           dest[stat.Name.ToLower()] = (T)stat.DeepCopy(owner);
         dest[stat.Name.ToLower()].owner = this;
       }

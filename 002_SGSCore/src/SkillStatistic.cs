@@ -33,11 +33,10 @@ namespace SGSCore
 			{
 				if (owner != null)
 				{
-					// Lookup here uses statName as stored, while OwnerHasPrimaryStat lowercases
-					// it, so differently cased names can match in one and not the other.
-					if (owner.PrimaryStats.ContainsKey(statName))
+					// Lowercased, like the primary stat keys and OwnerHasPrimaryStat.
+					if (owner.PrimaryStats.ContainsKey(statName.ToLower()))
 					{
-						return owner.PrimaryStats[statName];
+						return owner.PrimaryStats[statName.ToLower()];
 					}
 				}
 				return null;

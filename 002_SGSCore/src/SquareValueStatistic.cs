@@ -40,9 +40,10 @@ namespace SGSCore
 		public override int XpToNextLevel()
 		{
 			var xpAtCurrent = CalculateXpFromValue( value );
-			// Xp for one step up, the cost at value plus one minus the cost now; at value -1 this
-			// is the full cost of the first point.
-			var xpAtNext = CalculateXpFromValue( value + 1 );
+			// Xp for one step up, the cost at value plus one minus the cost now; the step is
+			// priced as used even while the stat is not, so an unused stat at 0 gives the full
+			// cost of the first point.
+			var xpAtNext = GameRules.Xp( value + 1 );
 			var returnn = xpAtNext - xpAtCurrent;
 			return returnn;
 		}

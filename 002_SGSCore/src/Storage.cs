@@ -240,12 +240,13 @@ namespace SGSCore
                         if (formulaLines.Length == 0) {
                             // like the skill "Bash"
                             var skillParts = statString.Split(':');
-                            statName = skillParts.First().Replace("-", "").Trim();
-                            string associatedStat = skillParts.Last().Trim();
+                            statName = skillParts.First().TrimStart('-').Trim().ToLower();
+                            string associatedStat = skillParts.Last().Trim().ToLower();
                             statistic = new SkillStatistic(null, statGroup, statName, associatedStat, skillCategory, -1, true);
                         } else {
                             var categoryTypeRaw = formulaLines.FirstOrDefault(x => x.StartsWith("Category "))?.Replace("Category ", "");
-                            Enum.TryParse(categoryTypeRaw, out skillCategory);
+                            // Without a Category line the heading's category stays.
+                            if (Enum.TryParse(categoryTypeRaw, out SkillCategory category)) skillCategory = category;
                             // In the sub-bullet form a "Stat " line is required; without one this
                             // throws a NullReferenceException.
                             var associatedStat = formulaLines.FirstOrDefault(x => x.StartsWith("Stat ")).Replace("Stat ", "").ToLower();
@@ -347,7 +348,7 @@ namespace SGSCore
                         foreach (var aspect in aspects) {
                             // Skips the label itself when the line holds no colon-separated
                             // values.
-                            if (aspect.ToLower() == "aspects") continue;
+                            if (aspect.Trim().ToLower() == key) continue;
                             entity.AddAspect(aspect.Trim());
                         }
                         foreach (var lo in subitems) {
@@ -358,7 +359,7 @@ namespace SGSCore
                     case "flaws":
                         var flaws = firstLine.Split(':').Last().Replace("*", "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                         foreach (var aspect in flaws) {
-                            if (aspect.ToLower() == "flaws") continue;
+                            if (aspect.Trim().ToLower() == key) continue;
                             entity.AddFlaw(aspect.Trim());
                         }
                         foreach (var lo in subitems) {

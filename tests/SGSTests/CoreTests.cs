@@ -37,6 +37,13 @@ namespace SGSTests
 
             MdSerializer.IterativeSave(sheet.FilePath, loaded);
             Assert.Equal(loaded.ToString(), File.ReadAllText(Path.Combine(sheet.Dir, Assert.Single(sheet.Files("party 2*.md")))));
+
+            // A hand-written sheet: a sub-bullet skill under a heading and a one-line skill.
+            var hand = new Storage("# Rules\n\n## Primary Stats\n\n- Fitness\n\t- Type SGSCore.SquareValueStatistic\n\n" +
+                "## Skills\n\n### Combat\n- Brawl\n\t- Stat Fitness\n- Hand-to-Hand: Fitness\n\n# Entities\n\n## Bob\n- 0 xp\n" +
+                "- **Stats**\n\t- Fitness: 2\n- **Skills**\n\t- Brawl: 1\n\t- Hand-to-Hand: 3\n").GetEntity("bob");
+            Assert.Equal(10, hand.XpBreakdown["skillsCombat"]);
+            Assert.Equal(5, hand.GetSkillRoll("hand-to-hand").TotalBonus);
         }
 
         [Fact]
@@ -63,8 +70,24 @@ namespace SGSTests
             Assert.Equal(8, bob.Xp); // 68 × 0.5 × 0.25, truncated
             bob.Limitations.Add("unheard of");
             Assert.DoesNotContain("unheard of", bob.Limitations);
+            Assert.Equal(8, bob.Xp);
 
             Assert.Equal(7, ((SettableStatistic)bob.PrimaryStats["agility"]).XpToNextLevel());
+            bob.SetStat("willpower", "0");
+            Assert.Equal(1, ((SettableStatistic)bob.PrimaryStats["willpower"]).XpToNextLevel());
+            var die = new DiceValueStatistic(null, StatGroup.PrimaryStats, "might", DieSize.d4, true) { Value = 8 };
+            Assert.Equal(16, die.Xp);
+            Assert.Equal(36, new DicePoolStatistic(null, StatGroup.TacticalStats, "damage", 2, DieSize.d6, 0, true).Xp);
+
+            var tom = new Entity(storage) { Name = "Tom" }; // no AutoRecalc, so the sword stays unresolved
+            tom.AddEquipmentItem("Sword");
+            Assert.Equal(36, tom.DeepClone().XpBreakdown["equipXp"]);
+            tom.RemoveEquipmentItem("sword");
+            Assert.Empty(tom.Equipment);
+            tom.RemoveAllEquipmentItems();
+            tom.Recalculate();
+            Assert.Equal(0, tom.XpBreakdown["equipXp"]);
+
             Assert.Equal(new[] { 4, 2, 1 }, new[] { 100, 75, 0 }.Select(GameRules.GetEvFromXp));
             Assert.Equal(new[] { 100, 70 }, new[] { 4, 2 }.Select(GameRules.GetXpFromEv));
         }
@@ -115,6 +138,8 @@ namespace SGSTests
             Assert.Equal("Sum(Max(Fitness, Willpower), ((Fitness+Endurance)/2), 1.5)", formula.ToString());
             Assert.Equal(3m, OperatorParser.ParseTextFormula("Average(fitness, willpower)").Recalculate(bob));
             Assert.Equal(-2m, OperatorParser.ParseTextFormula("(willpower - 5)").Recalculate(bob));
+            Assert.Equal(-2m, OperatorParser.ParseTextFormula("(willpower-5)").Recalculate(bob));
+            Assert.Equal(7m, OperatorParser.ParseTextFormula("fitness + willpower").Recalculate(bob));
             Assert.Throws<ArgumentException>(() => OperatorParser.ParseTextFormula("(fitness+willpower+endurance)"));
             Assert.Throws<ArgumentException>(() => OperatorParser.ParseTextFormula("max(fitness)"));
         }

@@ -227,10 +227,9 @@ namespace SGSCore.ObjectMath
     private static List<Token> TokenizeString(string text)
     {
       List<Token> tokens = new List<Token>();
-      // The numeric pattern comes first, so a hyphen adjacent to digits is swallowed into a number
-      // token; "5-3" yields a single token that fails to parse as a number and becomes a stat
-      // name.
-      var pattern = @"[\d\.\-\e]+|[\+\/\*\-\(\)\,\×]|max|sum|Average|divide|add|subtract|multiply|best|[\w ]+";
+      // The numeric pattern comes first; it takes a leading minus as a sign only where no operand
+      // ends just before it, so "5-3" and "a-2" subtract while "max(a, -2)" keeps its -2.
+      var pattern = @"(?:(?<![\w\)] *)-)?[\d\.\e]+|[\+\/\*\-\(\)\,\×]|max|sum|Average|divide|add|subtract|multiply|best|[\w ]+";
       // "Average" in the pattern never matches lowercased text, but "average" is still caught by
       // the trailing word pattern.
       var splits = Regex.Matches(text.ToLower().Trim(), pattern).OfType<Match>().Select(x => x.Groups[0].Value).ToArray();
@@ -314,6 +313,15 @@ namespace SGSCore.ObjectMath
             }
           case TokenType.InPlaceOperator:
             {
+              // A first operand with no parentheses is the root itself, so it moves under a new
+              // root for the operator to label.
+              if (currentNode.children.Count == 0 && previousNodeType != TokenType.MoveToChild)
+              {
+                var x = new ParseNode();
+                x.children.Add(currentNode);
+                currentNode.Parent = x;
+                rootNode = currentNode = x;
+              }
               // An infix operator relabels the enclosing group, so "(a+b-c)" ends up as Subtract
               // with three children and then fails the two-argument check.
               currentNode.content = token.content;
@@ -331,8 +339,8 @@ namespace SGSCore.ObjectMath
             {
               var x = new ParseNode();
               if (rootNode == null) rootNode = x;
-              // For a formula with no parentheses the first literal becomes the root, and later
-              // literals are attached as its children.
+              // For a formula with no parentheses the first literal becomes the root, until an
+              // operator moves it under a new root; later literals are attached to the current node.
               if (currentNode == null) currentNode = rootNode;
               else
               {
