@@ -400,15 +400,15 @@ namespace SGSConsole
                 if (c.subcommands.Contains(command))
                 {
 
-                    string typer;
+                    string typeNames;
                     switch (command)
                     {
                         case "type":
                             {
                                 if (string.IsNullOrWhiteSpace(target))
                                 {
-                                    typer = string.Join(", ", Enum.GetNames(typeof(EntityType)));
-                                    Console.WriteLine("Enter one of the following: " + typer);
+                                    typeNames = string.Join(", ", Enum.GetNames(typeof(EntityType)));
+                                    Console.WriteLine("Enter one of the following: " + typeNames);
 
                                     target = Console.ReadLine();
                                 }
@@ -471,17 +471,17 @@ namespace SGSConsole
                     // The value is the last space-separated word and the stat name is the rest.
                     // "set physical wound 3" gives value "3" and stat "physical wound". The stat
                     // lookup is exact, so case matters.
-                    string winning = args.Last();
-                    string winningStatsName = argString.Replace(winning, "").Trim();
+                    string value = args.Last();
+                    string statName = argString.Replace(value, "").Trim();
 
-                    if (storage.GameRules.AllStatNames.Contains(winningStatsName))
+                    if (storage.GameRules.AllStatNames.Contains(statName))
                     {
-                        active.SetStat(winningStatsName, winning);
+                        active.SetStat(statName, value);
                         Delta(initialXp, active.Xp);
                     }
                     else
                     {
-                        Console.WriteLine(" No stat named `" + winningStatsName + "` was found in the game rules.");
+                        Console.WriteLine(" No stat named `" + statName + "` was found in the game rules.");
                     }
                 }
                 else

@@ -109,8 +109,8 @@ namespace SGSCore
 			if( text.Contains( "d" ) )// text is "d8" or "8d8"
 			{
 				var diceName = "d" + text.Split( 'd' ).Last();
-				var isVallid = Enum.GetNames( typeof( DieSize ) ).Contains( diceName );
-				if( isVallid )
+				var isValid = Enum.GetNames( typeof( DieSize ) ).Contains( diceName );
+				if( isValid )
 				{
 					DieSize = (DieSize)Enum.Parse(typeof(DieSize),diceName);
 					return true;

@@ -517,7 +517,7 @@ namespace SGSCore {
     /// owners at this entity.
     /// </summary>
     [OnDeserialized]
-    void PoulateOnDeserialize(StreamingContext contex) {
+    void PopulateOnDeserialize(StreamingContext context) {
       PopulateStats();
     }
 

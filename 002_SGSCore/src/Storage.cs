@@ -351,34 +351,34 @@ namespace SGSCore
                             if (aspect.Trim().ToLower() == key) continue;
                             entity.AddAspect(aspect.Trim());
                         }
-                        foreach (var lo in subitems) {
-                            entity.AddAspect(lo.Trim());
+                        foreach (var subitem in subitems) {
+                            entity.AddAspect(subitem.Trim());
                         }
                         break;
                     case "flaw":
                     case "flaws":
                         var flaws = firstLine.Split(':').Last().Replace("*", "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                        foreach (var aspect in flaws) {
-                            if (aspect.Trim().ToLower() == key) continue;
-                            entity.AddFlaw(aspect.Trim());
+                        foreach (var flaw in flaws) {
+                            if (flaw.Trim().ToLower() == key) continue;
+                            entity.AddFlaw(flaw.Trim());
                         }
-                        foreach (var lo in subitems) {
-                            entity.AddFlaw(lo.Trim());
+                        foreach (var subitem in subitems) {
+                            entity.AddFlaw(subitem.Trim());
                         }
                         break;
                     case "primaries":
                     case "primary":
                     case "stats":
-                        foreach (var so in subitems) {
-                            var statParts = StatParts(so);
+                        foreach (var subitem in subitems) {
+                            var statParts = StatParts(subitem);
                             if (statParts.Length < 2) continue;
                             entity.SetStat(statParts[0], statParts[1]);
                         }
                         break;
                     case "pool":
                     case "pools":
-                        foreach (var so in subitems) {
-                            var k = so.Split(':')?[0].ToLower();
+                        foreach (var subitem in subitems) {
+                            var k = subitem.Split(':')?[0].ToLower();
                             // Pools and thresholds are stored with value 0 and marked used; the
                             // value after the colon is not read.
                             entity.SetStat(k, "0");
@@ -386,26 +386,26 @@ namespace SGSCore
                         }
                         break;
                     case "thresholds":
-                        foreach (var so in subitems) {
-                            var k = so.Split(':')?[0].ToLower();
+                        foreach (var subitem in subitems) {
+                            var k = subitem.Split(':')?[0].ToLower();
                             entity.SetStat(k, "0");
                             entity.Thresholds[k].IsUsed = true;
                         }
                         break;
                     case "tacticals":
                     case "tactical":
-                        foreach (var so in subitems) {
-                            var statParts = StatParts(so);
+                        foreach (var subitem in subitems) {
+                            var statParts = StatParts(subitem);
                             if (statParts.Length < 2) continue;
                             entity.SetStat(statParts[0], statParts[1]);
                         }
                         break;
                     case "skill":
                     case "skills":
-                        foreach (var so in subitems) {
+                        foreach (var subitem in subitems) {
                             // Bolded lines inside skills are category labels and are not stats.
-                            if (so.StartsWith("**")) continue; // no bolded headers here; in this case, let category set
-                            var statParts = StatParts(so);
+                            if (subitem.StartsWith("**")) continue; // no bolded headers here; in this case, let category set
+                            var statParts = StatParts(subitem);
                             if (statParts.Length < 2) continue;
                             entity.SetStat(statParts[0], statParts[1]);
                         }

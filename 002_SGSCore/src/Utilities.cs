@@ -10,8 +10,8 @@ namespace SGSCore
         public static string TitleCase(this string str)
         {
             // Uses the fixed en-us culture, so casing does not change with the machine's culture.
-            System.Globalization.TextInfo myTI = new System.Globalization.CultureInfo("en-us", false).TextInfo;
-            return myTI.ToTitleCase(str);
+            System.Globalization.TextInfo textInfo = new System.Globalization.CultureInfo("en-us", false).TextInfo;
+            return textInfo.ToTitleCase(str);
         }
 
         public static string Repeat(this string str, int r)

@@ -5,12 +5,12 @@ namespace SGSCore.ObjectMath
 {
   public class Best : AbstractOperator
   {
-    private readonly string a;
+    private readonly string statName;
     private List<int> ints;
     
     public Best(string statName)
     {
-      this.a = statName;
+      this.statName = statName;
     }
     public override decimal Recalculate(Entity owner)
     {
@@ -18,11 +18,11 @@ namespace SGSCore.ObjectMath
       ints = new List<int>();
       // The owner's own value is always included, so Max never sees an empty list even with no
       // equipment.
-      ints.Add(owner.GetStatInt(a));
+      ints.Add(owner.GetStatInt(statName));
       if (owner.Equipment != null) {
         foreach (var x in owner.Equipment.Select(x => x.Value))
         {
-          ints.Add(x.GetStatInt(a));
+          ints.Add(x.GetStatInt(statName));
         }
       }
       return ints.Max();
@@ -30,7 +30,7 @@ namespace SGSCore.ObjectMath
 
     public override string ToString()
     {
-      return $"Best({a.ToString().TitleCase()})";
+      return $"Best({statName.TitleCase()})";
     }
   }
 }

@@ -21,9 +21,9 @@ namespace SGSCore.ObjectMath
       /// </summary>
       public ParseNode Parent { get => parent == null ? this : parent; set => parent = value; }
       /// <summary>
-      /// True when a type has been assigned, which is the opposite of what the name suggests.
+      /// True when a type has been assigned.
       /// </summary>
-      public bool Empty => objectMathType != null;
+      public bool HasType => objectMathType != null;
       public override string ToString()
       {
         return $"`{content}` {objectMathType}";
@@ -97,68 +97,68 @@ namespace SGSCore.ObjectMath
     /// </summary>
     private static AbstractOperator OperatorFromNode(ParseNode parseNode)
     {
-      AbstractOperator os = null;
+      AbstractOperator result = null;
       var children = parseNode.children.ToArray();
       int length = children.Length;
       switch (parseNode.objectMathType.Name)
       {
         case "Add":
           CheckParameterCount(2, 2, length, parseNode);
-          os = new Add(children[0], children[1]);
+          result = new Add(children[0], children[1]);
           break;
         case "Average":
           CheckParameterCount(2, null, length, parseNode);
-          os = new Average(children.AllNodesAre<AbstractOperator>());
+          result = new Average(children.AllNodesAre<AbstractOperator>());
           break;
         case "Best":
           CheckParameterCount(1, 1, length, parseNode);
           // Best takes the raw child text as a stat name rather than evaluating the child.
           if (length == 1)
-            os = new Best(children[0].content);
+            result = new Best(children[0].content);
           break;
         case "Divide":
           CheckParameterCount(2, 2, length, parseNode);
           var divValues = children.AllNodesAre<AbstractOperator>();
-          os = new Divide(divValues[0], divValues[1]);
+          result = new Divide(divValues[0], divValues[1]);
           break;
         case "Integer":
           CheckParameterCount(0, 0, length, parseNode);
-          os = new Integer(int.Parse(parseNode.content));
+          result = new Integer(int.Parse(parseNode.content));
           break;
         case "Max":
           CheckParameterCount(2, null, length, parseNode);
-          os = new Max(children.AllNodesAre<AbstractOperator>());
+          result = new Max(children.AllNodesAre<AbstractOperator>());
           break;
         case "Min":
           CheckParameterCount(2, null, length, parseNode);
-          os = new Min(children.AllNodesAre<AbstractOperator>());
+          result = new Min(children.AllNodesAre<AbstractOperator>());
           break;
         case "Multiply":
           CheckParameterCount(2, 2, length, parseNode);
           var values = children.AllNodesAre<AbstractOperator>();
-          os = new Multiply(values[0], values[1]);
+          result = new Multiply(values[0], values[1]);
           break;
         case "RealNumber":
           CheckParameterCount(0, 0, length, parseNode);
-          os = new RealNumber(decimal.Parse(parseNode.content));
+          result = new RealNumber(decimal.Parse(parseNode.content));
           break;
         case "StatRef":
           CheckParameterCount(0, 0, length, parseNode);
-          os = new StatRef(parseNode.content);
+          result = new StatRef(parseNode.content);
           break;
         case "Subtract":
           CheckParameterCount(2, 2, length, parseNode);
           var subValues = children.AllNodesAre<AbstractOperator>();
-          os = new Subtract(subValues[0], subValues[1]);
+          result = new Subtract(subValues[0], subValues[1]);
           break;
         case "Sum":
           CheckParameterCount(2, null, length, parseNode);
-          os = new Sum(children.AllNodesAre<AbstractOperator>());
+          result = new Sum(children.AllNodesAre<AbstractOperator>());
           break;
         default:
           throw new ArgumentException("type " + parseNode.objectMathType.Name + " not implemented");
       }
-      return os;
+      return result;
     }
     private static void CheckParameterCount(int? min, int? max, int received, ParseNode node)
     {
@@ -175,16 +175,16 @@ namespace SGSCore.ObjectMath
     /// </summary>
     private static T[] AllNodesAre<T>(this ParseNode[] nodes, bool uniform = false) where T : AbstractOperator
     {
-      List<T> os = new List<T>();
+      List<T> operators = new List<T>();
       foreach (var x in nodes)
       {
         if (x.objectMathType != typeof(T) && uniform)
         {
           throw new ArgumentException($"All nodes should be of type {typeof(T)}");
         }
-        os.Add((T)OperatorFromNode(x));
+        operators.Add((T)OperatorFromNode(x));
       }
-      return os.ToArray();
+      return operators.ToArray();
     }
 
 
@@ -220,8 +220,7 @@ namespace SGSCore.ObjectMath
       // Backticks are stripped so formulas quoted in Markdown parse the same as bare ones.
       textFormula = textFormula.Replace("`", "");
       var tokens = TokenizeString(textFormula);
-      AbstractOperator os = OperatorFromTokens(tokens);
-      return os;
+      return OperatorFromTokens(tokens);
     }
 
     private static List<Token> TokenizeString(string text)

@@ -2,22 +2,22 @@ namespace SGSCore.ObjectMath
 {
   public class StatRef : AbstractOperator
   {
-    private readonly string a;
-    public StatRef(string a)
+    private readonly string statName;
+    public StatRef(string statName)
     {
       // Stored lowercased so lookups match regardless of how the formula capitalised the stat
       // name.
-      this.a = a.ToLower();
+      this.statName = statName.ToLower();
     }
 
     public static implicit operator StatRef(string a) => new StatRef(a.ToLower());
     public override decimal Recalculate(Entity owner)
     {
-      return owner.GetStatInt(a);
+      return owner.GetStatInt(statName);
     }
     public override string ToString()
     {
-      return a.TitleCase();
+      return statName.TitleCase();
     }
   }
 }
