@@ -19,7 +19,6 @@ namespace SGSConsole
     {
         private readonly Storage storage;
 
-        const string n = "\n";
         private bool exit = false;
 
         private readonly List<Command> commands = new List<Command>();
@@ -380,8 +379,7 @@ namespace SGSConsole
                 //Track XP
                 int initialXp = active.Xp;
 
-                string[] args;
-                args = StripCommand(s).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                string[] args = StripCommand(s).Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 string argString = StripCommand(s);
                 string command = args.FirstOrDefault();
 
@@ -1018,11 +1016,11 @@ namespace SGSConsole
         {
             Console.WriteLine("fetching random name...");
             //I realize there is a better way to do this, but this is the way I did it because it's funny.
-            double rand = (new Random()).NextDouble();
+            double rand = new Random().NextDouble();
             // A coin flip picks between the two name lists. NextDouble returns a value in [0, 1),
             // so each list is chosen about half the time.
             string url = rand > 0.5 ? "http://names.drycodes.com/1?nameOptions=boy_names" : "http://names.drycodes.com/1?nameOptions=girl_names";
-            var request = (HttpWebRequest)WebRequest.Create(url);
+            var request = WebRequest.Create(url);
 
             // Network failures surface as exceptions from GetResponse, and this method does not
             // catch them, so a random name needs a working connection.
@@ -1034,8 +1032,7 @@ namespace SGSConsole
                 // Drops two characters from each end of the body and turns underscores into
                 // spaces. A body shorter than four characters makes the range throw, and a body of
                 // exactly four gives an empty name.
-                var val = responseString[2..^2].Replace("_", " ");
-                return val;
+                return responseString[2..^2].Replace("_", " ");
             }
         }
 
@@ -1077,9 +1074,7 @@ namespace SGSConsole
                 // SkillStatistic rows their category, so similar names can be told apart.
                 if (typeof(Entity).IsAssignableFrom(typeof(T)))
                 {
-                    Entity e = item as Entity;
-                    int xp = e.Xp;
-                    table.Append($" ({xp} xp)");
+                    table.Append($" ({(item as Entity).Xp} xp)");
                 }
                 if (typeof(AbstractStatistic).IsAssignableFrom(typeof(T)))
                 {

@@ -36,8 +36,7 @@ namespace SGSCore
 			return ToString(StringVerbosity.Verbose);
 		}
 
-		public virtual int Xp { get=>xp
-													;}
+		public virtual int Xp { get => xp; }
 		/// <summary>
 		/// The setter does nothing here; only subclasses that override it store a value.
 		/// </summary>

@@ -118,8 +118,7 @@ namespace SGSCore
         /// </summary>
         public DicePool SetBonus(int bonus)
         {
-            DicePool ret = new DicePool( bonus, 0, DieSize.none, this.dice);
-            return ret;
+            return new DicePool( bonus, 0, DieSize.none, this.dice);
         }
 
         static public DicePool operator +(DicePool a, DicePool b)
@@ -183,8 +182,7 @@ namespace SGSCore
                     }
                 }
             }
-            DicePool add = new DicePool(0, 1, largestDie);
-            return this + add;
+            return this + new DicePool(0, 1, largestDie);
         }
 
         public override string ToString()

@@ -56,8 +56,7 @@ namespace SGSCore
 		{
 			var xpAtCurrent = CalculateXpFromPool( dicePool );
 			var xpAtNext = CalculateXpFromPool( dicePool.IncrementDice( true ) );
-			var returnn = xpAtNext - xpAtCurrent;
-			return returnn;
+			return xpAtNext - xpAtCurrent;
 		}
 		private int CalculateXpFromPool( DicePool pool )
 		{
@@ -84,8 +83,7 @@ namespace SGSCore
 			}
 
 			// The pool instance itself is passed to the copy, not a new one.
-			var stat = new DicePoolStatistic( newOwner, statGroup, Name, dicePool, false, "DeepCopy" );
-			return stat;
+			return new DicePoolStatistic( newOwner, statGroup, Name, dicePool, false, "DeepCopy" );
 		}
 
 		public override bool Parse( string text )

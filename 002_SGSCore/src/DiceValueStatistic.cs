@@ -70,8 +70,7 @@ namespace SGSCore
 			// Xp needed to step up one die size, e.g. the table entry for the next die minus the
 			// one for the current die.
 			var xpAtNext = CalculateXpFromDie( dieSize.Next() );
-			var returnn = xpAtNext - xpAtCurrent;
-			return returnn;
+			return xpAtNext - xpAtCurrent;
 		}
 		private int CalculateXpFromDie( DieSize dieSize )
 		{
@@ -84,8 +83,7 @@ namespace SGSCore
 				return 0;
 			if( GameRules.DiceXp.ContainsKey( dieSize ) )
 			{
-				var temp = GameRules.DiceXp[dieSize];
-				return temp;
+				return GameRules.DiceXp[dieSize];
 			}
 			else
 				return 0;
@@ -98,8 +96,7 @@ namespace SGSCore
 				throw new ArgumentNullException( $"Cannot use DeepCopy to copy a stat too a null owning entity. stat: {Name} prev owner: {owner}" );
 			}
 
-			var stat = new DiceValueStatistic( newOwner, statGroup, Name, dieSize, false, "DeepCopy" );
-			return stat;
+			return new DiceValueStatistic( newOwner, statGroup, Name, dieSize, false, "DeepCopy" );
 		}
 
 		public override bool Parse( string text )

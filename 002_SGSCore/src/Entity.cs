@@ -178,7 +178,6 @@ namespace SGSCore {
         if (val > highestSkillInt) {
           highestSkillInt = val;
           highestSkillStat = stat;
-          highestSkillInt = val;
         }
         if(val < lowestSkillInt) {
           lowestSkillInt = val;
@@ -549,10 +548,10 @@ namespace SGSCore {
         case StatGroup.Pools:
           // Pools and thresholds are only switched on or off here, so any value other than "-1" or
           // null counts as used.
-          pools[statName].IsUsed = (value == "-1" || value == null) ? false : true;
+          pools[statName].IsUsed = !(value == "-1" || value == null);
           break;
         case StatGroup.Thresholds:
-          thresholds[statName].IsUsed = (value == "-1" || value == null) ? false : true;
+          thresholds[statName].IsUsed = !(value == "-1" || value == null);
           break;
         default:
           Console.WriteLine("Wrong Type: " + stat.statGroup.ToString());

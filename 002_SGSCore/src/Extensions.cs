@@ -12,7 +12,7 @@ public static class Extensions
             String.Format("Argument {0} is not an Enum", typeof(T).FullName));
 
         T[] Arr = (T[])Enum.GetValues(src.GetType());
-        int j = Array.IndexOf<T>(Arr, src) + 1;
+        int j = Array.IndexOf(Arr, src) + 1;
         return (Arr.Length == j) ? src : Arr[j];
     }
 }

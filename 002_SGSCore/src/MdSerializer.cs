@@ -41,7 +41,6 @@ namespace SGSCore
 
         static public void IterativeSave(string path, Storage storage)
         {
-            string filename = Path.GetFileName( path );
             string fileNameOnly = Path.GetFileNameWithoutExtension(path);
             // A relative path has no directory part, so the directory comes from the full path.
             string pathOnly = Path.GetDirectoryName( Path.GetFullPath(path) );
@@ -53,7 +52,7 @@ namespace SGSCore
             // Only this sheet's own backups, "<name> <yyyy-M-dd HH-mm-ss>.md", count, oldest first.
             string[] backups = otherFilesInDirectory.Where(x => x.EndsWith(".md") && BackupTime(x, fileNameOnly) != null).OrderBy(x => BackupTime(x, fileNameOnly)).ToArray();
             // The new backup is already written, so maxBackups files remain after the save.
-            int remaining = (backups.Length - maxBackups);
+            int remaining = backups.Length - maxBackups;
             if (remaining > 0)
             {
                 for (int i = 0; i < remaining; i++)

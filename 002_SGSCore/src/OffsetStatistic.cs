@@ -33,8 +33,7 @@ namespace SGSCore
 				throw new ArgumentNullException($"Cannot use DeepCopy to copy a stat too a null owning entity. stat: {Name} prev owner: {owner}");
 			}
 
-			var stat = new OffsetStatistic(newOwner, statGroup, Name, value, offset, false);
-			return stat;
+			return new OffsetStatistic(newOwner, statGroup, Name, value, offset, false);
 		}
 
 		public override string ToString(StringVerbosity verbosity, Entity root = null)

@@ -111,8 +111,7 @@ namespace SGSCore
 				throw new ArgumentNullException($"Cannot use DeepCopy to copy a stat too a null owning entity. stat: {Name} prev owner: {owner}");
 			}
 
-			var stat = new SkillStatistic(newOwner, statGroup, Name, statName, Category, value, false);
-			return stat;
+			return new SkillStatistic(newOwner, statGroup, Name, statName, Category, value, false);
 		}
 
 		public override string ToString(StringVerbosity verbosity, Entity root = null)

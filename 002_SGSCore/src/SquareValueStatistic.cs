@@ -44,8 +44,7 @@ namespace SGSCore
 			// priced as used even while the stat is not, so an unused stat at 0 gives the full
 			// cost of the first point.
 			var xpAtNext = GameRules.Xp( value + 1 );
-			var returnn = xpAtNext - xpAtCurrent;
-			return returnn;
+			return xpAtNext - xpAtCurrent;
 		}
 		protected virtual int CalculateXpFromValue(int val)
 		{
@@ -62,8 +61,7 @@ namespace SGSCore
 				throw new ArgumentNullException($"Cannot use DeepCopy to copy a stat too a null owning entity. stat: {Name} prev owner: {owner}");
 			}
 
-			var stat = new SquareValueStatistic(newOwner, statGroup, Name, value, false);
-			return stat;
+			return new SquareValueStatistic(newOwner, statGroup, Name, value, false);
 		}
 
 		public override string ToString(StringVerbosity verbosity, Entity root = null)

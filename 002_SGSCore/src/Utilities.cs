@@ -80,7 +80,7 @@ namespace SGSCore
             return intended;
         }
 
-        public static DicePool Roll(this SGSCore.DieSize dieSize)
+        public static DicePool Roll(this DieSize dieSize)
         {
             // A pool of one die of the given size, with no modifier.
             return new DicePool(0, 1, dieSize, null, null);

@@ -36,8 +36,7 @@ namespace SGSCore.ObjectMath
             foreach(var stat in statNames) {
                 // Values are read as integers, so fractional stats are truncated before
                 // aggregating.
-                int recalculation = owner.GetStatInt(stat);
-                converted.Add(recalculation);
+                converted.Add(owner.GetStatInt(stat));
             }
             operators = converted.ToArray();
         }
@@ -47,9 +46,9 @@ namespace SGSCore.ObjectMath
             // When stat names were given, they are printed instead of operands, so formulas
             // serialize by name.
             if (statNames == null) {
-                return (this.GetType().Name) + "(" + string.Join(", ", operators.Select(x => x.ToString().TitleCase())) + ")";
+                return GetType().Name + "(" + string.Join(", ", operators.Select(x => x.ToString().TitleCase())) + ")";
             }
-            return (this.GetType().Name) + "(" + string.Join(", ", statNames.Select(x => x.ToString().TitleCase())) + ")";
+            return GetType().Name + "(" + string.Join(", ", statNames.Select(x => x.TitleCase())) + ")";
         }
 
     }
