@@ -26,16 +26,16 @@ namespace SGSTests
         /// <summary>Runs the interactive mode on the sheet with the given input lines.</summary>
         public string Interactive(params string[] lines)
         {
-            return Console_(lines, () => new Interactive(MdSerializer.DeserlializeToStorage(FilePath), FilePath).Loop());
+            return RunOnConsole(lines, () => new Interactive(MdSerializer.DeserlializeToStorage(FilePath), FilePath).Loop());
         }
 
         /// <summary>Runs the program's entry point with the given arguments and input lines.</summary>
         public static string Program(string[] args, params string[] lines)
         {
-            return Console_(lines, () => typeof(Interactive).Assembly.EntryPoint.Invoke(null, new object[] { args }));
+            return RunOnConsole(lines, () => typeof(Interactive).Assembly.EntryPoint.Invoke(null, new object[] { args }));
         }
 
-        static string Console_(string[] lines, Action run)
+        static string RunOnConsole(string[] lines, Action run)
         {
             var oldIn = Console.In;
             var oldOut = Console.Out;
